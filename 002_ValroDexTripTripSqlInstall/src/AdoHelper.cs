@@ -16,7 +16,7 @@ namespace ValroDex.Trip.TripSql.Install
             xd.PreserveWhitespace = true;
             xd.Load(configFilePath);
 
-            XmlNode trippsqlNode = xd.SelectSingleNode("configuration/system.data/DbProviderFactories/add[@invariant=\"Bramezo.Trip.Ado.Sql\"]");
+            XmlNode trippsqlNode = xd.SelectSingleNode("configuration/system.data/DbProviderFactories/add[@invariant=\"ValroDex.Trip.Ado.Sql\"]");
 
             if (trippsqlNode == null)
             {
@@ -74,7 +74,7 @@ namespace ValroDex.Trip.TripSql.Install
                 XmlNode systemDataNode = xd.SelectSingleNode("configuration/system.data/DbProviderFactories");
                 if (systemDataNode != null)
                 {
-                    XmlNode trippsqlNode = systemDataNode.SelectSingleNode("add[@invariant=\"Bramezo.Trip.Ado.Sql\"]");
+                    XmlNode trippsqlNode = systemDataNode.SelectSingleNode("add[@invariant=\"ValroDex.Trip.Ado.Sql\"]");
                     if (trippsqlNode != null)
                     {
                         systemDataNode.RemoveChild(trippsqlNode);

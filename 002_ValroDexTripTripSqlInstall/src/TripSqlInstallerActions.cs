@@ -414,6 +414,10 @@ namespace ValroDex.Trip.TripSql.Install
             //
             Path.SystemPath.Remove(installdir + @"bin");
             Path.SystemPath.Save();
+
+            // Unregister the ADO.NET provider
+            AdoHelper.RemoveFromMachineConfig();
+            AdoHelper.RemoveFromAssemblyFolders();
             
             //
             ErrorLog.AddInfo("UNINSTALL COMPLETE");
@@ -661,6 +665,10 @@ namespace ValroDex.Trip.TripSql.Install
 
                 // Ensure TRIP service name is defined in the service database file
                 ServicesFile.Add("pctdbs", 23457, "tcp", "TRIP client access");
+
+                // Register the ADO.NET provider
+                AdoHelper.AddToMachineConfig();
+                AdoHelper.AddToAssemblyFolders(installdir + "bin");
 
                 // Done installing...
                 ErrorLog.AddInfo("INSTALLATION COMPLETED");

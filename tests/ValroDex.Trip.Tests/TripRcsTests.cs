@@ -1,0 +1,85 @@
+using System;
+using System.IO;
+using ValroDex.Trip.TripSql.Install;
+using Xunit;
+
+namespace ValroDex.Trip.Tests
+{
+    public class TripRcsTests : IDisposable
+    {
+        readonly string m_dir = Path.Combine(Path.GetTempPath(), "triprcs-" + Guid.NewGuid().ToString("N"));
+        readonly string m_file;
+
+        public TripRcsTests()
+        {
+            Directory.CreateDirectory(Path.Combine(m_dir, "conf"));
+            m_file = Path.Combine(m_dir, "conf", "tdbs.conf");
+            File.WriteAllText(m_file,
+                "# TRIP configuration\n" +
+                "[Privileged]\n" +
+                "TDBS_SYS=${TDBS_HOME}/sys # system files\n" +
+                "\n" +
+                "[NonPrivileged]\n" +
+                "#TDBS_LOG=off\n" +
+                "TDBS_DATA=${TDBS_SYS}/data\n" +
+                "TDBS_SYS=${TDBS_HOME}/db\n" +
+                "LIST=a, b ,c\n" +
+                "\n");
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(m_dir, true);
+        }
+
+        [Fact]
+        public void ReadsEditsAndSavesWithABackup()
+        {
+            TripRcs rcs = new TripRcs(m_file);
+            Assert.True(rcs.Exists);
+            Assert.Equal("${TDBS_HOME}/sys", rcs.ReadPrivilegedEntry("tdbs_sys"));
+            Assert.Equal(m_dir + "/db/data", rcs.ResolveSymbols(rcs.ReadNonPrivilegedEntry("TDBS_DATA")));
+
+            rcs.WriteNonPrivilegedEntry("TDBS_PORT", "23457");
+            rcs.WriteNonPrivilegedComment("TDBS_TRACE=on");
+            rcs.DeleteFromNonPrivilegedList("LIST", "b", ',', true);
+            rcs.SaveAndBackup();
+
+            Assert.Equal(
+                "# TRIP configuration\n" +
+                "[Privileged]\n" +
+                "TDBS_SYS=${TDBS_HOME}/sys # system files\n" +
+                "\n" +
+                "[NonPrivileged]\n" +
+                "#TDBS_LOG=off\n" +
+                "TDBS_DATA=${TDBS_SYS}/data\n" +
+                "TDBS_SYS=${TDBS_HOME}/db\n" +
+                "LIST=a,c\n" +
+                "TDBS_PORT=23457\n" +
+                "# TDBS_TRACE=on\n" +
+                "\n", File.ReadAllText(m_file));
+            string[] backups = Directory.GetFiles(Path.Combine(m_dir, "conf"), "tdbs.conf.backup-*");
+            Assert.Single(backups);
+            Assert.StartsWith("# TRIP configuration\n[Privileged]", File.ReadAllText(backups[0]));
+            Assert.Contains("LIST=a, b ,c", File.ReadAllText(backups[0]));
+        }
+
+        [Fact]
+        public void FindsCommentsByNameWhetherActiveOrNot()
+        {
+            TripRcs rcs = new TripRcs(m_file);
+            Assert.True(rcs.HasNonPrivilegedComment("# TDBS_LOG", false));
+            Assert.True(rcs.HasNonPrivilegedComment("#TDBS_LOG=off", true));
+            Assert.False(rcs.HasNonPrivilegedComment("#TDBS_LOG", true));
+            Assert.False(rcs.HasPrivilegedComment("TDBS_LOG", false));
+        }
+
+        [Fact]
+        public void LeavesUnknownSymbolsAndAMissingFileAlone()
+        {
+            TripRcs rcs = new TripRcs(m_file);
+            Assert.Equal("x/${NO_SUCH_SYMBOL_HERE}/y", rcs.ResolveSymbols("x/${NO_SUCH_SYMBOL_HERE}/y"));
+            Assert.False(new TripRcs(Path.Combine(m_dir, "missing.conf")).Exists);
+        }
+    }
+}
