@@ -8,9 +8,14 @@ namespace ValroDex.Trip.Ado.Sql
     public sealed class TripSqlProviderFactory : DbProviderFactory
     {
         ///<summary>
+        ///  The instance that DbProviderFactories reads.
+        ///</summary>
+        public static readonly TripSqlProviderFactory Instance = new TripSqlProviderFactory();
+
+        ///<summary>
         ///  Instantiates a TripSqlCommand.
         ///</summary>
-        public TripSqlCommand CreateCommand()
+        public override DbCommand CreateCommand()
         {
             return new TripSqlCommand();
         }
@@ -18,7 +23,7 @@ namespace ValroDex.Trip.Ado.Sql
         ///<summary>
         ///  Instantiates a TripSqlDataAdapter.
         ///</summary>
-        public TripSqlDataAdapter CreateDataAdapter()
+        public override DbDataAdapter CreateDataAdapter()
         {
             return new TripSqlDataAdapter();
         }
@@ -26,7 +31,7 @@ namespace ValroDex.Trip.Ado.Sql
         ///<summary>
         ///  Instantiates a TripSqlConnection.
         ///</summary>
-        public TripSqlConnection CreateConnection()
+        public override DbConnection CreateConnection()
         {
             return new TripSqlConnection();
         }
@@ -34,7 +39,7 @@ namespace ValroDex.Trip.Ado.Sql
         ///<summary>
         ///  Instantiates a TripSqlParameter.
         ///</summary>
-        public TripSqlParameter CreateParameter()
+        public override DbParameter CreateParameter()
         {
             return new TripSqlParameter();
         }
@@ -42,7 +47,7 @@ namespace ValroDex.Trip.Ado.Sql
         ///<summary>
         ///  Instantiates a CommandBuilder specific to a data source.
         ///</summary>
-        public TripSqlCommandBuilder CreateCommandBuilder()
+        public override DbCommandBuilder CreateCommandBuilder()
         {
             return new TripSqlCommandBuilder();
         }
@@ -50,7 +55,7 @@ namespace ValroDex.Trip.Ado.Sql
         ///<summary>
         ///  Instantiates a TripSqlConnectionStringBuilder.
         ///</summary>
-        public TripSqlConnectionStringBuilder CreateConnectionStringBuilder()
+        public override DbConnectionStringBuilder CreateConnectionStringBuilder()
         {
             return new TripSqlConnectionStringBuilder();
         }

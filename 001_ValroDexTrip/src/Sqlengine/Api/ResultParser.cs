@@ -457,6 +457,7 @@ class ResultParser
               if (m_behavior == CommandBehavior.SchemaOnly || m_behavior == CommandBehavior.KeyInfo)
                 {
                 done = true;
+                m_resultSet.RowCount = 0;
                 }
               
               state = EParseState.FSM_IN_RESULTSET;
@@ -474,6 +475,7 @@ class ResultParser
               if ((m_behavior == CommandBehavior.SingleRow) && (nRow == 1))
                 {
                 done = true;
+                m_resultSet.RowCount = 1;
                 }
 
               state = EParseState.FSM_IN_RS_DATA;

@@ -1,0 +1,98 @@
+using System;
+using System.Data;
+using System.Data.Common;
+
+namespace ValroDex.Trip.Ado.Sql
+{
+    ///<summary>
+    /// Generates the insert, update and delete commands of a TripSqlDataAdapter from
+    /// its select command's schema, with @ parameter markers.
+    ///</summary>
+    public sealed class TripSqlCommandBuilder : DbCommandBuilder
+    {
+        ///<summary>
+        /// Initializes a new TripSqlCommandBuilder.
+        ///</summary>
+        public TripSqlCommandBuilder()
+        {
+        }
+
+        ///<summary>
+        /// Initializes a new TripSqlCommandBuilder for a data adapter.
+        ///</summary>
+        public TripSqlCommandBuilder(TripSqlDataAdapter adapter)
+        {
+            DataAdapter = adapter;
+        }
+
+        public new TripSqlDataAdapter DataAdapter
+        {
+            get { return (TripSqlDataAdapter)base.DataAdapter; }
+            set { base.DataAdapter = value; }
+        }
+
+        ///<summary>
+        /// Gives a parameter the DbType of its column's TRIPsql type, so that numbers
+        /// and dates are written as such.
+        ///</summary>
+        protected override void ApplyParameterInfo(DbParameter parameter, DataRow row, StatementType statementType, bool whereClause)
+        {
+            switch ((TripSqlType)(int)row[SchemaTableColumn.ProviderType])
+            {
+                case TripSqlType.Int:
+                    parameter.DbType = DbType.Int32;
+                    break;
+                case TripSqlType.Float:
+                    parameter.DbType = DbType.Double;
+                    break;
+                case TripSqlType.Date:
+                    parameter.DbType = DbType.Date;
+                    break;
+                case TripSqlType.Time:
+                    parameter.DbType = DbType.Time;
+                    break;
+                case TripSqlType.DateTime:
+                    parameter.DbType = DbType.DateTime;
+                    break;
+                case TripSqlType.LongVarBinary:
+                    parameter.DbType = DbType.Binary;
+                    break;
+                default:
+                    parameter.DbType = DbType.String;
+                    break;
+            }
+        }
+
+        protected override string GetParameterName(int parameterOrdinal)
+        {
+            return "@p" + parameterOrdinal;
+        }
+
+        protected override string GetParameterName(string parameterName)
+        {
+            return "@" + parameterName;
+        }
+
+        protected override string GetParameterPlaceholder(int parameterOrdinal)
+        {
+            return "@p" + parameterOrdinal;
+        }
+
+        ///<summary>
+        /// Hooks the builder to the RowUpdating event of a TripSqlDataAdapter, or unhooks it
+        /// from its present one.
+        ///</summary>
+        protected override void SetRowUpdatingHandler(DbDataAdapter adapter)
+        {
+            if (adapter == base.DataAdapter)
+                ((TripSqlDataAdapter)adapter).RowUpdating -= OnRowUpdating;
+            else
+                ((TripSqlDataAdapter)adapter).RowUpdating += OnRowUpdating;
+        }
+
+        private void OnRowUpdating(object sender, RowUpdatingEventArgs e)
+        {
+            RowUpdatingHandler(e);
+        }
+    }
+}
