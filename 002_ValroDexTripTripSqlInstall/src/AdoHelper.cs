@@ -49,7 +49,7 @@ namespace ValroDex.Trip.TripSql.Install
                 trippsqlNode.Attributes.GetNamedItem("name").Value = "TRIPado .NET Data Provider";
                 trippsqlNode.Attributes.GetNamedItem("invariant").Value = "ValroDex.Trip.Ado.Sql";
                 trippsqlNode.Attributes.GetNamedItem("description").Value = ".Net Framework Data Provider for TRIPsql";
-                trippsqlNode.Attributes.GetNamedItem("type").Value = "ValroDex.Trip.Ado, Version=8.0.0.0, Culture=neutral, PublicKeyToken=25a7082d6aafebe8, processorArchitecture=MSIL";
+                trippsqlNode.Attributes.GetNamedItem("type").Value = "ValroDex.Trip.Ado.Sql.TripSqlProviderFactory, ValroDex.Trip.Ado, Version=8.0.0.0, Culture=neutral, PublicKeyToken=25a7082d6aafebe8, processorArchitecture=MSIL";
 
                 xd.Save(configFilePath);
             }

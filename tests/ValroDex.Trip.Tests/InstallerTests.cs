@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Text;
 using System.Xml.Linq;
 using Xunit;
 
@@ -106,9 +107,10 @@ namespace ValroDex.Trip.Tests
                 }
                 Assert.Equal(s.Target + @"\bin", s.SystemPath().First());
                 Assert.Contains("pctdbs", File.ReadAllText(s.Services));
-                Assert.Contains(Provider, File.ReadAllText(s.MachineConfig));
-                Assert.True(File.Exists(Path.Combine(s.Key("32", @"SOFTWARE\Microsoft\.NETFramework\AssemblyFolders\TRIPsql ADO.NET Provider"), "=")));
-                Assert.True(File.Exists(Path.Combine(s.Key("32", @"SOFTWARE\Microsoft\.NETFramework\v3.5\AssemblyFoldersEx\TRIPsql ADO.NET Provider"), "=")));
+                XElement entry = XDocument.Load(s.MachineConfig).Descendants("add").Single(e => (string)e.Attribute("invariant") == "ValroDex.Trip.Ado.Sql");
+                Assert.Equal(typeof(ValroDex.Trip.Ado.Sql.TripSqlProviderFactory), Type.GetType((string)entry.Attribute("type")));
+                foreach (string key in new[] { @"SOFTWARE\Microsoft\.NETFramework\AssemblyFolders\TRIPsql ADO.NET Provider", @"SOFTWARE\Microsoft\.NETFramework\v3.5\AssemblyFoldersEx\TRIPsql ADO.NET Provider" })
+                    Assert.Equal(s.Target + @"\bin", Encoding.UTF8.GetString(File.ReadAllBytes(Path.Combine(s.Key("32", key), "="))).Substring(4));
                 string log = s.Log("install");
                 Assert.Contains("InstallOdbc32: asked to -q install", log);
                 Assert.Contains("InstallOdbc64: asked to -q install", log);
