@@ -29,7 +29,7 @@ namespace ValroDex.Trip.TripSql.InstallHost
             string assembly = null;
             foreach (string arg in args)
             {
-                if (arg.Equals("/u", StringComparison.OrdinalIgnoreCase) || arg.Equals("/uninstall", StringComparison.OrdinalIgnoreCase))
+                if (arg.Equals("/u", StringComparison.OrdinalIgnoreCase))
                     uninstall = true;
                 else if (arg.StartsWith("/") && arg.IndexOf('=') > 0)
                     parameters.Add(arg.Substring(1));

@@ -32,7 +32,6 @@ namespace ValroDex.Trip.Net
 		public bool UseUnicode
 		{
 			get { return m_bUnicode; }
-			set { m_bUnicode = value; }
 		}
 
 		/// <summary>Status of the last request (odd: success)</summary>

@@ -8,16 +8,14 @@ namespace ValroDex.Trip.Net
 	/// </summary>
 	public class TripNetException : Exception
 	{
-		private int m_nStatus;
-
 		/// <summary>
 		/// Constructor for a failed request
 		/// </summary>
-		/// <param name="status">the status the server answered</param>
+		/// <param name="status">the status the server answered (the exception's HResult)</param>
 		/// <param name="text">the server's text for it</param>
 		public TripNetException(int status, string text) : base(text)
 		{
-			m_nStatus = status;
+			HResult = status;
 		}
 
 		/// <summary>
@@ -25,12 +23,6 @@ namespace ValroDex.Trip.Net
 		/// </summary>
 		public TripNetException(string text) : base(text)
 		{
-		}
-
-		/// <summary>The status of the failed request (0 when none)</summary>
-		public int Status
-		{
-			get { return m_nStatus; }
 		}
 	}
 }

@@ -25,12 +25,6 @@ namespace ValroDex.Trip.Ado.Sql
             DataAdapter = adapter;
         }
 
-        public new TripSqlDataAdapter DataAdapter
-        {
-            get { return (TripSqlDataAdapter)base.DataAdapter; }
-            set { base.DataAdapter = value; }
-        }
-
         ///<summary>
         /// Gives a parameter the DbType of its column's TRIPsql type, so that numbers
         /// and dates are written as such.
@@ -63,16 +57,25 @@ namespace ValroDex.Trip.Ado.Sql
             }
         }
 
+        ///<summary>
+        /// Gets the name of the parameter of that ordinal.
+        ///</summary>
         protected override string GetParameterName(int parameterOrdinal)
         {
             return "@p" + parameterOrdinal;
         }
 
+        ///<summary>
+        /// Gets the parameter name of a column.
+        ///</summary>
         protected override string GetParameterName(string parameterName)
         {
             return "@" + parameterName;
         }
 
+        ///<summary>
+        /// Gets the marker of the parameter of that ordinal.
+        ///</summary>
         protected override string GetParameterPlaceholder(int parameterOrdinal)
         {
             return "@p" + parameterOrdinal;

@@ -30,7 +30,6 @@ namespace ValroDex.Trip.Ado.Sql
         public string DataSource
         {
             get { return GetString("Data Source", ""); }
-            set { this["Data Source"] = value; }
         }
 
         ///<summary>
@@ -39,7 +38,6 @@ namespace ValroDex.Trip.Ado.Sql
         public int Port
         {
             get { return GetInt("Port", 23457); }
-            set { this["Port"] = value; }
         }
 
         ///<summary>
@@ -48,7 +46,6 @@ namespace ValroDex.Trip.Ado.Sql
         public string UserID
         {
             get { return GetString("User ID", ""); }
-            set { this["User ID"] = value; }
         }
 
         ///<summary>
@@ -57,7 +54,6 @@ namespace ValroDex.Trip.Ado.Sql
         public string Password
         {
             get { return GetString("Password", ""); }
-            set { this["Password"] = value; }
         }
 
         ///<summary>
@@ -66,7 +62,6 @@ namespace ValroDex.Trip.Ado.Sql
         public int ConnectionTimeout
         {
             get { return GetInt("Connection Timeout", 60); }
-            set { this["Connection Timeout"] = value; }
         }
 
         ///<summary>
@@ -75,7 +70,6 @@ namespace ValroDex.Trip.Ado.Sql
         public int BlockSize
         {
             get { return GetInt("Block Size", 100); }
-            set { this["Block Size"] = value; }
         }
 
         private string GetString(string key, string defaultValue)

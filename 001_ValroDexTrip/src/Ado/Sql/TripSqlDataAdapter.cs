@@ -50,36 +50,54 @@ namespace ValroDex.Trip.Ado.Sql
             SelectCommand = new TripSqlCommand(selectCommandText, new TripSqlConnection(connectionString));
         }
 
+        ///<summary>
+        /// Gets or sets the statement that selects the rows.
+        ///</summary>
         public new TripSqlCommand SelectCommand
         {
             get { return (TripSqlCommand)base.SelectCommand; }
             set { base.SelectCommand = value; }
         }
 
+        ///<summary>
+        /// Gets or sets the statement that inserts new rows.
+        ///</summary>
         public new TripSqlCommand InsertCommand
         {
             get { return (TripSqlCommand)base.InsertCommand; }
             set { base.InsertCommand = value; }
         }
 
+        ///<summary>
+        /// Gets or sets the statement that updates changed rows.
+        ///</summary>
         public new TripSqlCommand UpdateCommand
         {
             get { return (TripSqlCommand)base.UpdateCommand; }
             set { base.UpdateCommand = value; }
         }
 
+        ///<summary>
+        /// Gets or sets the statement that deletes rows.
+        ///</summary>
         public new TripSqlCommand DeleteCommand
         {
             get { return (TripSqlCommand)base.DeleteCommand; }
             set { base.DeleteCommand = value; }
         }
 
+        ///<summary>
+        /// Raises RowUpdating.
+        ///</summary>
         protected override void OnRowUpdating(RowUpdatingEventArgs value)
         {
             if (RowUpdating != null)
                 RowUpdating(this, value);
         }
 
+        ///<summary>
+        /// Raises RowUpdated.
+        ///</summary>
         protected override void OnRowUpdated(RowUpdatedEventArgs value)
         {
             if (RowUpdated != null)

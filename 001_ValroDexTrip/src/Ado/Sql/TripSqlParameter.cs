@@ -90,48 +90,72 @@ namespace ValroDex.Trip.Ado.Sql
             m_bDbTypeSet = false;
         }
 
+        ///<summary>
+        /// Gets or sets whether the parameter is input, output or both; only input values replace markers.
+        ///</summary>
         public override ParameterDirection Direction
         {
             get { return m_direction; }
             set { m_direction = value; }
         }
 
+        ///<summary>
+        /// Gets or sets whether the parameter accepts null values.
+        ///</summary>
         public override bool IsNullable
         {
             get { return m_bNullable; }
             set { m_bNullable = value; }
         }
 
+        ///<summary>
+        /// Gets or sets the name of the parameter; its marker is @name.
+        ///</summary>
         public override string ParameterName
         {
             get { return m_strName; }
             set { m_strName = value; }
         }
 
+        ///<summary>
+        /// Gets or sets the maximum size of the value.
+        ///</summary>
         public override int Size
         {
             get { return m_nSize; }
             set { m_nSize = value; }
         }
 
+        ///<summary>
+        /// Gets or sets the DataSet column the value comes from.
+        ///</summary>
         public override string SourceColumn
         {
             get { return m_strSourceColumn; }
             set { m_strSourceColumn = value; }
         }
 
+        ///<summary>
+        /// Gets or sets whether the source column is nullable.
+        ///</summary>
         public override bool SourceColumnNullMapping
         {
             get { return m_bSourceColumnNullMapping; }
             set { m_bSourceColumnNullMapping = value; }
         }
 
+        ///<summary>
+        /// Gets or sets the version of the DataRow the value comes from.
+        ///</summary>
         public override DataRowVersion SourceVersion
         {
             get { return m_sourceVersion; }
             set { m_sourceVersion = value; }
         }
 
+        ///<summary>
+        /// Gets or sets the value; null or DBNull is written as NULL.
+        ///</summary>
         public override object Value
         {
             get { return m_value; }
