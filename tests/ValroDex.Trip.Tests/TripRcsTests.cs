@@ -7,6 +7,15 @@ namespace ValroDex.Trip.Tests
 {
     public class TripRcsTests : IDisposable
     {
+        const string Head =
+            "# TRIP configuration\n" +
+            "[Privileged]\n" +
+            "TDBS_SYS=${TDBS_HOME}/sys # system files\n" +
+            "\n" +
+            "[NonPrivileged]\n" +
+            "#TDBS_LOG=off\n" +
+            "TDBS_DATA=${TDBS_SYS}/data\n" +
+            "TDBS_SYS=${TDBS_HOME}/db\n";
         readonly string m_dir = Path.Combine(Path.GetTempPath(), "triprcs-" + Guid.NewGuid().ToString("N"));
         readonly string m_file;
 
@@ -14,17 +23,7 @@ namespace ValroDex.Trip.Tests
         {
             Directory.CreateDirectory(Path.Combine(m_dir, "conf"));
             m_file = Path.Combine(m_dir, "conf", "tdbs.conf");
-            File.WriteAllText(m_file,
-                "# TRIP configuration\n" +
-                "[Privileged]\n" +
-                "TDBS_SYS=${TDBS_HOME}/sys # system files\n" +
-                "\n" +
-                "[NonPrivileged]\n" +
-                "#TDBS_LOG=off\n" +
-                "TDBS_DATA=${TDBS_SYS}/data\n" +
-                "TDBS_SYS=${TDBS_HOME}/db\n" +
-                "LIST=a, b ,c\n" +
-                "\n");
+            File.WriteAllText(m_file, Head + "LIST=a, b ,c\n\n");
         }
 
         public void Dispose()
@@ -45,23 +44,10 @@ namespace ValroDex.Trip.Tests
             rcs.DeleteFromNonPrivilegedList("LIST", "b", ',', true);
             rcs.SaveAndBackup();
 
-            Assert.Equal(
-                "# TRIP configuration\n" +
-                "[Privileged]\n" +
-                "TDBS_SYS=${TDBS_HOME}/sys # system files\n" +
-                "\n" +
-                "[NonPrivileged]\n" +
-                "#TDBS_LOG=off\n" +
-                "TDBS_DATA=${TDBS_SYS}/data\n" +
-                "TDBS_SYS=${TDBS_HOME}/db\n" +
-                "LIST=a,c\n" +
-                "TDBS_PORT=23457\n" +
-                "# TDBS_TRACE=on\n" +
-                "\n", File.ReadAllText(m_file));
+            Assert.Equal(Head + "LIST=a,c\nTDBS_PORT=23457\n# TDBS_TRACE=on\n\n", File.ReadAllText(m_file));
             string[] backups = Directory.GetFiles(Path.Combine(m_dir, "conf"), "tdbs.conf.backup-*");
             Assert.Single(backups);
-            Assert.StartsWith("# TRIP configuration\n[Privileged]", File.ReadAllText(backups[0]));
-            Assert.Contains("LIST=a, b ,c", File.ReadAllText(backups[0]));
+            Assert.Equal(Head + "LIST=a, b ,c\n\n", File.ReadAllText(backups[0]));
         }
 
         [Fact]
