@@ -27,6 +27,8 @@ namespace ValroDex.Trip.TripServer
     ///</summary>
     class Program
     {
+        private static SqliteConnection m_keeper;   // keeps a shared in-memory database alive while the server runs
+
         static int Main(string[] args)
         {
             if (args.Length < 3)
@@ -35,8 +37,8 @@ namespace ValroDex.Trip.TripServer
                 return 2;
             }
             string database = (args.Length > 3) ? "Data Source=" + args[3] : "Data Source=tripserver;Mode=Memory;Cache=Shared";
-            SqliteConnection keeper = new SqliteConnection(database);
-            keeper.Open();  // keeps a shared in-memory database alive
+            m_keeper = new SqliteConnection(database);
+            m_keeper.Open();
 
             TcpListener listener = new TcpListener(IPAddress.Loopback, int.Parse(args[0]));
             listener.Start();
