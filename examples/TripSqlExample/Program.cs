@@ -43,6 +43,9 @@ namespace ValroDex.Trip.Examples
                         Console.WriteLine("{0}  {1,-24}  {2:yyyy-MM-dd}", reader.GetInt32(0), reader.GetString(1), reader.GetDateTime(2));
                     }
                 }
+
+                command.CommandText = "DROP TABLE example_books";
+                command.ExecuteNonQuery();
             }
         }
 
