@@ -197,7 +197,7 @@ namespace ValroDex.Trip.TripServer
                     if (more)
                         errorCode |= 2;
                 }
-                catch (SqliteException x)
+                catch (Exception x)    // SQLite's errors, and statements it will not run (a ? with no value)
                 {
                     errorCode = 0;
                     errorText = x.Message;

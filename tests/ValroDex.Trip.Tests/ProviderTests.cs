@@ -2,6 +2,10 @@ using System;
 using System.Data;
 using System.Data.Common;
 using System.Globalization;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using ValroDex.Trip.Ado;
 using ValroDex.Trip.Ado.Sql;
@@ -108,6 +112,14 @@ namespace ValroDex.Trip.Tests
                     Assert.Equal("id", reader.GetSchemaTable().Rows[0][SchemaTableColumn.ColumnName]);
                     Assert.False(reader.Read());
                 }
+                Execute(connection, "CREATE TABLE q_gone AS SELECT id FROM q_behaviour");
+                using (IDataReader reader = new TripSqlCommand("SELECT id FROM q_gone", connection).ExecuteReader())
+                {
+                    Assert.True(reader.Read());
+                    Assert.True(reader.Read());
+                    Execute(connection, "DROP TABLE q_gone");
+                    Assert.Throws<TripAdoException>(() => reader.Read());
+                }
                 using (IDataReader reader = command.ExecuteReader(CommandBehavior.CloseConnection))
                 {
                     Assert.True(reader.Read());
@@ -186,24 +198,46 @@ namespace ValroDex.Trip.Tests
                 }
                 TripAdoException x = Assert.Throws<TripAdoException>(() => Execute(connection, "SELECT 1", new TripSqlParameter("missing", 1)));
                 Assert.Contains("Parameter markers not found", x.Message);
+
+                // Markers are whole names outside quoted text, values put in included; a text value is quoted whatever its type
+                Execute(connection, "INSERT INTO q_param (s, n, id) VALUES (@s, ?, @id2)", new TripSqlParameter("s", "Who? @id2") { DbType = DbType.Object },
+                    new TripSqlParameter("n", 1.5), new TripSqlParameter("id2", 9));
+                Execute(connection, "UPDATE q_param SET id = @id2 WHERE id = @id", new TripSqlParameter("id", 9), new TripSqlParameter("id2", 10));
+                TripSqlCommand command = new TripSqlCommand("SELECT s FROM q_param WHERE id = @id AND n = 1.5", connection);
+                command.Parameters.Add(new TripSqlParameter("id", 10));
+                Assert.Equal("Who? @id2", command.ExecuteScalar());
+
+                // The text runs as it stands once the parameters are gone
+                command.CommandText = "SELECT COUNT(*) FROM q_param";
+                command.Parameters.Clear();
+                Assert.Equal(3, command.ExecuteScalar());
             }
         }
 
         [Fact]
-        public void DatesReadBackAsWrittenInTheSessionsCulture()
+        public void ValuesReadBackAsWrittenWhateverTheCulture()
         {
             CultureInfo culture = Thread.CurrentThread.CurrentCulture;
             try
             {
-                foreach (string name in new[] { "", "sv-SE" })
+                // sv-SE's dates are a TRIP date form, en-AU's are not; de-DE writes 2,25 and ko-KR 오후 9:30:01
+                foreach (string name in new[] { "", "sv-SE", "en-AU", "de-DE", "ko-KR" })
                 {
                     Thread.CurrentThread.CurrentCulture = new CultureInfo(name);
                     using (TripSqlConnection connection = m_server.Open())
                     {
                         string table = "q_date" + name.Replace("-", "");
-                        Execute(connection, "CREATE TABLE " + table + " (d DATE)");
-                        Execute(connection, "INSERT INTO " + table + " VALUES (@d)", new TripSqlParameter("d", new DateTime(2026, 3, 4)));
-                        Assert.Equal(new DateTime(2026, 3, 4), Scalar(connection, "SELECT d FROM " + table));
+                        Execute(connection, "CREATE TABLE " + table + " (d DATE, t TIME, n NUMERIC)");
+                        Execute(connection, "INSERT INTO " + table + " VALUES (@d, @t, @n)", new TripSqlParameter("d", new DateTime(2026, 3, 4)),
+                            new TripSqlParameter("t", new DateTime(2026, 3, 4, 21, 30, 1)) { DbType = DbType.Time }, new TripSqlParameter("n", 2.25));
+                        Thread.CurrentThread.CurrentCulture = CultureInfo.InvariantCulture;
+                        using (IDataReader reader = new TripSqlCommand("SELECT d, t, n FROM " + table, connection).ExecuteReader())
+                        {
+                            Assert.True(reader.Read());
+                            Assert.Equal(new DateTime(2026, 3, 4), reader.GetValue(0));
+                            Assert.Equal(new TimeSpan(21, 30, 1), reader.GetDateTime(1).TimeOfDay);
+                            Assert.Equal(2.25, reader.GetValue(2));
+                        }
                     }
                 }
             }
@@ -211,6 +245,59 @@ namespace ValroDex.Trip.Tests
             {
                 Thread.CurrentThread.CurrentCulture = culture;
             }
+        }
+
+        /// <summary>
+        /// Opens a connection to a server that reads the login and answers with
+        /// the first <c>split</c> bytes of <c>answer</c>, then, unless <c>cut</c>, the rest.
+        /// </summary>
+        static void OpenAgainst(byte[] answer, int split, bool cut)
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            Thread server = new Thread(() =>
+            {
+                using (TcpClient client = listener.AcceptTcpClient())
+                {
+                    NetworkStream stream = client.GetStream();
+                    byte[] request = new byte[8192];
+                    int n = 0, got = 1;
+                    while (got > 0 && (n < 4 || n < BitConverter.ToInt32(request, 0)))
+                        n += got = stream.Read(request, n, request.Length - n);
+                    stream.Write(answer, 0, split);
+                    Thread.Sleep(200);
+                    if (!cut)
+                    {
+                        stream.Write(answer, split, answer.Length - split);
+                        stream.Read(request, 0, request.Length);
+                    }
+                }
+            });
+            server.Start();
+            try
+            {
+                new TripSqlConnection("Data Source=127.0.0.1;Port=" + ((IPEndPoint)listener.LocalEndpoint).Port + ";User ID=scott;Password=tiger").Open();
+            }
+            finally
+            {
+                server.Join();
+                listener.Stop();
+            }
+        }
+
+        [Fact]
+        public void AnswersAreReadWholeOrNotAtAll()
+        {
+            byte[] text = Encoding.UTF8.GetBytes("Login refused here");
+            MemoryStream answer = new MemoryStream();
+            answer.Write(BitConverter.GetBytes(4 + 4 + 2 + text.Length), 0, 4);
+            answer.Write(BitConverter.GetBytes(0), 0, 4);
+            answer.Write(BitConverter.GetBytes((short)text.Length), 0, 2);
+            answer.Write(text, 0, text.Length);
+
+            TripAdoException x = Assert.Throws<TripAdoException>(() => OpenAgainst(answer.ToArray(), 1, false));
+            Assert.Equal("Login refused here", x.Message);
+            Assert.Throws<IOException>(() => OpenAgainst(answer.ToArray(), (int)answer.Length - 3, true));
         }
 
         [Fact]
@@ -228,9 +315,12 @@ namespace ValroDex.Trip.Tests
                     Assert.Equal(4, reader.GetBytes(1, 0, bytes, 0, 4));
                     Assert.Equal(new byte[] { 0x00, 0xFF, 0x7F, 0x80 }, bytes);
 
+                    Assert.Equal(2, reader.GetBytes(1, 2, bytes, 0, 4));
+
                     Assert.Equal(7, reader.GetChars(0, 0, null, 0, 0));
                     char[] chars = new char[7];
-                    reader.GetChars(0, 0, chars, 0, 7);
+                    Assert.Equal(4, reader.GetChars(0, 0, chars, 0, 4));
+                    Assert.Equal(3, reader.GetChars(0, 4, chars, 4, 7));
                     Assert.Equal("Grüße ✓", new string(chars));
                     Assert.Equal("Grüße ✓", reader.GetString(0));
                 }

@@ -98,9 +98,11 @@ namespace ValroDex.Trip.Net
 		{
 			if (m_nDateForm < 1)
 			{
-				int status = api.TdbSessionInfo(ESessionInfoType.SESSIONINFO_DATEFORM, out m_strDelimitPair, out m_nDateForm) ;
+				string delimitPair ;
+				int status = api.TdbSessionInfo(ESessionInfoType.SESSIONINFO_DATEFORM, out delimitPair, out m_nDateForm) ;
 				if ((status & 1) == 0)
 					throw new TripNetException(status, api.StatusText);
+				this.DateDelimiter = delimitPair ;
 			}
 			return m_tripdfs[m_nDateForm - 1] ;
 		}
@@ -147,16 +149,19 @@ namespace ValroDex.Trip.Net
 			for (i = 0 ; i < 12 ; i++)
 				api.TdbShellSymbol(ref m_months[i]);
 
-			if (m_nDateForm < 1 && (api.TdbSessionInfo(ESessionInfoType.SESSIONINFO_DATEFORM, out m_strDelimitPair, out m_nDateForm) & 1) == 0)
-				m_strDelimitPair = "--";
+			string delimitPair = m_strDelimitPair ;
+			if (m_nDateForm < 1 && (api.TdbSessionInfo(ESessionInfoType.SESSIONINFO_DATEFORM, out delimitPair, out m_nDateForm) & 1) == 0)
+				delimitPair = "--";
 
-			System.Globalization.DateTimeFormatInfo dt = System.Globalization.DateTimeFormatInfo.InvariantInfo ;
+			System.Globalization.DateTimeFormatInfo dt = (System.Globalization.DateTimeFormatInfo)System.Globalization.DateTimeFormatInfo.InvariantInfo.Clone() ;
 			// this replaces current culture month names, so it sync up with TRIP month names.
+			string[] names = dt.AbbreviatedMonthNames ;
 			i = 0 ;
 			foreach(string month in m_months)
-				dt.AbbreviatedMonthNames[i++] = month ;
+				names[i++] = month ;
+			dt.AbbreviatedMonthNames = names ;
 
-			this.DateDelimiter = m_strDelimitPair ;
+			this.DateDelimiter = delimitPair ;
 
 			// re-setting the symbols for the format objects.
 			for (i = 0 ; i < m_tripdfs.Length ; i++)
@@ -173,9 +178,11 @@ namespace ValroDex.Trip.Net
 		{
 			int i = 0 ;
 			this.m_months = monthNames ;
-			DateTimeFormatInfo dt = DateTimeFormatInfo.CurrentInfo;
+			DateTimeFormatInfo dt = (DateTimeFormatInfo)DateTimeFormatInfo.CurrentInfo.Clone();
+			string[] names = dt.AbbreviatedMonthNames ;
 			foreach(string month in m_months)
-				dt.AbbreviatedMonthNames[i++] = month ;
+				names[i++] = month ;
+			dt.AbbreviatedMonthNames = names ;
 
 			DateDelimiter = dateFormSep;
 

@@ -288,12 +288,13 @@ namespace ValroDex.Trip.Net
 			} catch(Exception ) {
 				b = this.ToUTF8(str);
 			}
+			AscertainLength(m_pos + b.Length + 2);
 
 			EnableLogging(false);
-			Encode((short)str.Length);
+			Encode((short)b.Length);
 			EnableLogging(true);
 
-			for (i = 0; i < str.Length; i++)
+			for (i = 0; i < b.Length; i++)
 				m_bytes[m_pos++] = (byte) b[i];
 		}
 

@@ -81,11 +81,12 @@ namespace ValroDex.Trip.Net
 
 			int cnt;
 			BinaryReader brd = new BinaryReader(m_sock.GetStream()) ;
-			cnt = ReadInput(brd.BaseStream, ref b, 0, 4);
+			for (n = 0; n < 4 && (cnt = ReadInput(brd.BaseStream, ref b, n, 4 - n)) > 0; n += cnt)
+				;
 
 			packSize = NetworkPacket.DecodeIntFromByte(b, 0);
 
-			if (packSize == 0)
+			if (packSize == 0 || n < 4)
 				throw new IOException("Zero packet received - connection reset by peer?");
 
 			packSize -= 4;
@@ -102,6 +103,8 @@ namespace ValroDex.Trip.Net
 				if (left > 0)
 					cnt = ReadInput(brd.BaseStream, ref bt, 0, left) ;     
 			}
+			if (left > 0)
+				throw new IOException("Connection closed by peer before the whole packet was received");
 			return pkg;
 		}
 

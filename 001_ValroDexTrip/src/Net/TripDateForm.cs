@@ -39,5 +39,13 @@ namespace ValroDex.Trip.Net
 		{
 			return DateTime.ParseExact(text.Trim(), format, m_symbols) ;
 		}
+
+		/// <summary>
+		/// Writes a date in this form.
+		/// </summary>
+		public string Format(DateTime date)
+		{
+			return date.ToString(format, m_symbols) ;
+		}
 	}
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Data;
 using System.Text;
+using System.Globalization;
 using System.ComponentModel;
 using System.ComponentModel.Design;
 using System.Data.Common;
@@ -114,7 +115,7 @@ namespace ValroDex.Trip.Ado.Sql
 				[DefaultValue(60)]
 				public override int CommandTimeout
 				{
-						get { return m_connection.ConnectionTimeout; }
+						get { return (m_connection != null) ? m_connection.ConnectionTimeout : 60; }
 						set {} // the number of seconds to wait for connection creation before returning an error
 				}
 
@@ -221,12 +222,12 @@ namespace ValroDex.Trip.Ado.Sql
 						{
 								DoPrepare();
 						}
-						string sql = (m_strPreparedCmd.Length > 0) ? m_strPreparedCmd : m_strCmdText;
+						string sql = (m_parameters.Count > 0) ? m_strPreparedCmd : m_strCmdText;
 						TripSqlResult result = m_connection.Api.ExecSQL(sql, m_connection.GetBlockSize(), 1);
 						if (result.Succeeded)
 						{
 								ResultParser parser = new ResultParser(m_connection, sql, result, behavior);
-								return new TripSqlDataReader(parser.ResultSet, m_connection, (behavior == CommandBehavior.CloseConnection));
+								return new TripSqlDataReader(parser.ResultSet, m_connection, (behavior & CommandBehavior.CloseConnection) != 0);
 						}
 				    throw new TripAdoException(result.ReturnMsg);
 				}
@@ -248,7 +249,7 @@ namespace ValroDex.Trip.Ado.Sql
 						{
 								DoPrepare();
 						}
-						string sql = (m_strPreparedCmd.Length > 0) ? m_strPreparedCmd : m_strCmdText;
+						string sql = (m_parameters.Count > 0) ? m_strPreparedCmd : m_strCmdText;
 						TripSqlResult result = m_connection.Api.ExecSQL(sql);
 						if (result.Succeeded)
 						{
@@ -283,7 +284,7 @@ namespace ValroDex.Trip.Ado.Sql
 						{
 								DoPrepare();
 						}
-						string sql = (m_strPreparedCmd.Length > 0) ? m_strPreparedCmd : m_strCmdText;
+						string sql = (m_parameters.Count > 0) ? m_strPreparedCmd : m_strCmdText;
 						TripSqlResult result = m_connection.Api.ExecSQL(sql);
 						if (result.Succeeded)
 						{
@@ -341,7 +342,7 @@ namespace ValroDex.Trip.Ado.Sql
 										if (dbType == DbType.Date)
 										{
 												if (replacement is System.DateTime)
-														replaceWith = string.Format("'{0}'", ((System.DateTime)replacement).ToShortDateString());
+														replaceWith = string.Format("'{0}'", m_connection.GetDateForm().Format((System.DateTime)replacement));
 												else if (replacement is String)
 														replaceWith = string.Format("'{0}'", ((string)replacement).Replace("'", "''"));
 												else
@@ -350,7 +351,7 @@ namespace ValroDex.Trip.Ado.Sql
 										else if (dbType == DbType.Time)
 										{
 												if (replacement is System.DateTime)
-														replaceWith = string.Format("'{0}'", ((System.DateTime)replacement).ToLongTimeString());
+														replaceWith = string.Format("'{0}'", ((System.DateTime)replacement).ToString("HH:mm:ss", CultureInfo.InvariantCulture));
 												else if (replacement is String)
 														replaceWith = string.Format("'{0}'", ((string)replacement).Replace("'", "''"));
 												else
@@ -374,9 +375,9 @@ namespace ValroDex.Trip.Ado.Sql
 										else
 										{
 												if (replacement is String)
-														replaceWith = (string)replacement;
+														replaceWith = string.Format("'{0}'", ((string)replacement).Replace("'", "''"));
 												else
-														replaceWith = replacement.ToString();
+														replaceWith = Convert.ToString(replacement, CultureInfo.InvariantCulture);
 										}
 										break;
 								}
@@ -407,12 +408,12 @@ namespace ValroDex.Trip.Ado.Sql
 
 										currentCmdText = sb.ToString();
 										// find the parameter in the Command Text
-										if ((n = currentCmdText.IndexOf(nameToFind)) >= 0)
+										if ((n = FindMarker(currentCmdText, nameToFind)) >= 0)
 										{
 												ParamReplace(sb, nameToFind, param.DbType, n, param.Value);
 										}
 										// or find the "?" in the command text to replace
-										else if ((n = currentCmdText.IndexOf('?')) >= 0)
+										else if ((n = FindMarker(currentCmdText, "?")) >= 0)
 										{
 												ParamReplace(sb, "?", param.DbType, n, param.Value);
 										}
@@ -423,6 +424,29 @@ namespace ValroDex.Trip.Ado.Sql
 								}
 						}
 						m_strPreparedCmd = sb.ToString();
+				}
+
+				////<summary>
+				/// Finds a parameter marker in the command text outside its quoted literals,
+				/// where the values already put in stand; a named marker must end where its name does.
+				///</summary>
+				private static int FindMarker(string text, string marker)
+				{
+						bool quoted = false;
+						for (int i = 0; i < text.Length; i++)
+						{
+								if (text[i] == '\'')
+								{
+										quoted = !quoted;
+								}
+								else if (!quoted && string.CompareOrdinal(text, i, marker, 0, marker.Length) == 0)
+								{
+										int end = i + marker.Length;
+										if (marker.Length == 1 || end == text.Length || !(char.IsLetterOrDigit(text[end]) || text[end] == '_'))
+												return i;
+								}
+						}
+						return -1;
 				}
 
 				/// <summary>

@@ -110,6 +110,14 @@ namespace ValroDex.Trip.Ado.Sql
         }
 
         ///<summary>
+        /// The session's TRIP date form, in which the server reads and writes dates.
+        ///</summary>
+        internal TripDateForm GetDateForm()
+        {
+            return m_api.GetDateForm();
+        }
+
+        ///<summary>
         /// Connects to the TRIP server and logs in.
         ///</summary>
         public override void Open()

@@ -183,6 +183,7 @@ namespace ValroDex.Trip.Ado.Sql
                 {
                     System.Array.Copy(dataBytes, dataOffset, buffer, bufferOffset, numBytes);
                 }
+                return (numBytes > 0) ? numBytes : 0;
             }
             return dataBytes.Length;
         }
@@ -262,6 +263,7 @@ namespace ValroDex.Trip.Ado.Sql
                 {
                     System.Array.Copy(dataChars, dataOffset, buffer, bufferOffset, numchars);
                 }
+                return (numchars > 0) ? numchars : 0;
             }
             return dataChars.Length;
         }
@@ -301,7 +303,7 @@ namespace ValroDex.Trip.Ado.Sql
 
                 if (value is double || value is float)
                 {
-                    return (decimal)(double)value;
+                    return (decimal)Convert.ToDouble(value);
                 }
                 else
                 {
@@ -583,7 +585,7 @@ namespace ValroDex.Trip.Ado.Sql
                 schemaRow[SchemaTableColumn.IsExpression] = (smd.name.IndexOf("(") < 0 ? false : true);
                 // Find out if this column has an alias
                 schemaRow[SchemaTableColumn.IsAliased] = (_cultureAwareCompare(smd.name, smd.label) == 0 ? false : true);
-                schemaRow[SchemaTableOptionalColumn.BaseCatalogName] = "";
+                schemaRow[SchemaTableColumn.BaseSchemaName] = "";
 
                 dtSchemaTable.Rows.Add(schemaRow);
             } // done
@@ -686,6 +688,10 @@ namespace ValroDex.Trip.Ado.Sql
                     ResultParser p = new ResultParser(m_connection);
                     p.Parse(this.m_resultset, blockresult);
                     this.m_resultset.Block += 1;
+                }
+                else
+                {
+                    throw new TripAdoException(blockresult.ReturnMsg);
                 }
             }
             m_nPos++;

@@ -200,7 +200,7 @@ namespace ValroDex.Trip.Ado.Sql
                             break;
                         case TripSqlType.Time:
                         case TripSqlType.DateTime:
-                            value = DateTime.Parse(text, CultureInfo.CurrentCulture);
+                            value = DateTime.Parse(text, CultureInfo.InvariantCulture);
                             break;
                     }
                 }

@@ -211,9 +211,9 @@ class ResultParser
               {
               if ((strAttrValue = sr.GetAttribute("faultCode")) != null)
                 nFaultCode = int.Parse(strAttrValue);
-              else if ((strAttrValue = sr.GetAttribute("faultSource")) != null)
+              if ((strAttrValue = sr.GetAttribute("faultSource")) != null)
                 strFaultSource = strAttrValue;
-              else if ((strAttrValue = sr.GetAttribute("faultContext")) != null)
+              if ((strAttrValue = sr.GetAttribute("faultContext")) != null)
                 strFaultContext = strAttrValue;
               }
             }
@@ -423,7 +423,7 @@ class ResultParser
 
             //////////////////////////////////////////////
 
-            case EParseState.FSM_IN_RS_METADATA_COLUMN:
+            case EParseState.FSM_IN_RS_DATA_ROW_COLUMN:
               if (strColEncoding != null && strColEncoding.Equals("base64"))
                 {
                 Object o = m_resultSet[nRow - 1, nCol - 1];
@@ -447,14 +447,14 @@ class ResultParser
                   }
                 }
 
-              if (sr.Name.Equals("ResultSetMetaData"))
-                state = EParseState.FSM_IN_RESULTSET;
+              if (sr.Name.Equals("Row"))
+                state = EParseState.FSM_IN_RS_DATA;
               else
-                state = EParseState.FSM_IN_RS_METADATA;
+                state = EParseState.FSM_IN_RS_DATA_ROW;
               break;
 
             case EParseState.FSM_IN_RS_METADATA:
-              if (m_behavior == CommandBehavior.SchemaOnly || m_behavior == CommandBehavior.KeyInfo)
+              if ((m_behavior & (CommandBehavior.SchemaOnly | CommandBehavior.KeyInfo)) != 0)
                 {
                 done = true;
                 m_resultSet.RowCount = 0;
@@ -472,7 +472,7 @@ class ResultParser
             case EParseState.FSM_IN_RS_DATA_ROW:
               m_resultSet.FinishRow(nRow - 1);
 
-              if ((m_behavior == CommandBehavior.SingleRow) && (nRow == 1))
+              if (((m_behavior & CommandBehavior.SingleRow) != 0) && (nRow == 1))
                 {
                 done = true;
                 m_resultSet.RowCount = 1;
@@ -481,11 +481,11 @@ class ResultParser
               state = EParseState.FSM_IN_RS_DATA;
               break;
 
-            case EParseState.FSM_IN_RS_DATA_ROW_COLUMN:
-              if (sr.Name.Equals("Row"))
-                state = EParseState.FSM_IN_RS_DATA;
+            case EParseState.FSM_IN_RS_METADATA_COLUMN:
+              if (sr.Name.Equals("ResultSetMetaData"))
+                state = EParseState.FSM_IN_RESULTSET;
               else
-                state = EParseState.FSM_IN_RS_DATA_ROW;
+                state = EParseState.FSM_IN_RS_METADATA;
               break;
 
             case EParseState.FSM_IN_RS_DATA_ROW_COLUMN_VALUE:
