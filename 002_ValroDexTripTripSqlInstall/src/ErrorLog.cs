@@ -122,6 +122,7 @@ namespace ValroDex.Trip.TripSql.Install
                 text.Text = string.Join(Environment.NewLine, m_entries.ToArray());
                 form.Controls.Add(text);
                 form.ShowDialog();
+                form.Dispose();
             }
             catch (Exception x)
             {

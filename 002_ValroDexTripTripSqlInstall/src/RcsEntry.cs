@@ -72,6 +72,8 @@ namespace ValroDex.Trip.TripSql.Install
                     sb.Append("# ");
                 sb.Append(temp);
                 j = i + 1;
+                if (j < str.Length)
+                    sb.Append('\n');
             }
             
             temp = str.Substring(j);

@@ -247,6 +247,7 @@ namespace ValroDex.Trip.TripSql.Install
             {
                 if (symbolPosition - p > 0)
                     returnValue.Append(symstr.Substring(p, symbolPosition - p));
+                p = symbolPosition;
 
                 if ((s = symstr.IndexOf('}', symbolPosition + 2)) < 0)
                     break;
@@ -318,6 +319,8 @@ namespace ValroDex.Trip.TripSql.Install
 
         public string[] GetNonPrivilegedSymbolByValue(string value, bool exact)
         {
+            if (nonPrivileged == null)
+                return new string[0];
             List<RcsVariable> nonprivVariables = nonPrivileged.GetEntryByValue(value, exact);
             string[] a =  new string[nonprivVariables.Count];
             for (int i = 0; i < nonprivVariables.Count; i++)
@@ -410,12 +413,14 @@ namespace ValroDex.Trip.TripSql.Install
 
         public void DeleteNonPrivilegedEntry(string name)
         {
+            if (nonPrivileged == null)
+                return;
             nonPrivileged.Delete(name);
         }
 
         public void DeleteFromNonPrivilegedList(string name, string item, char delim, bool trimspace)
         {
-            if (nonPrivileged == null)
+            if (nonPrivileged == null || nonPrivileged[name] == null)
                 return;
             string val = this.DeleteFromList(this.nonPrivileged[name], item, delim, trimspace);
             nonPrivileged[name] = val;
@@ -443,6 +448,8 @@ namespace ValroDex.Trip.TripSql.Install
 
         public void DeletePrivilegedEntry(string name)
         {
+            if (privileged == null)
+                return;
             privileged.Delete(name);
         }
 
@@ -453,7 +460,7 @@ namespace ValroDex.Trip.TripSql.Install
 
         public void DeleteFromAnonymousList(string name, string item, char delim, bool trimspace)
         {
-            if (anonymous == null)
+            if (anonymous == null || anonymous[name] == null)
                 return;
             string val = this.DeleteFromList(this.anonymous[name], item, delim, trimspace);
             this.anonymous[name] = val;
@@ -576,7 +583,8 @@ namespace ValroDex.Trip.TripSql.Install
                 DateTime n = DateTime.Now;
                 backupFilePath += string.Format("-{0}{1}{2}-{3}{4}{5}-{6}", n.Year, n.Month, n.Day, n.Hour, n.Minute, n.Second, n.Millisecond);
             }
-            File.Copy(m_filename, backupFilePath, true);
+            if (File.Exists(m_filename))
+                File.Copy(m_filename, backupFilePath, true);
             File.Copy(tempFilePath, m_filename, true);
             File.Delete(tempFilePath);
         }

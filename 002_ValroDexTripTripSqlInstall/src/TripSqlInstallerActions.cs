@@ -421,7 +421,7 @@ namespace ValroDex.Trip.TripSql.Install
             
             //
             ErrorLog.AddInfo("UNINSTALL COMPLETE");
-            ErrorLog.WriteFile( string.Format(@"{0}uninstall_{1}.log", installdir, DateTime.Now.ToString(@"yyyyMMdd-hhmmss")) );
+            ErrorLog.WriteFile( string.Format(@"{0}uninstall_{1}.log", installdir, DateTime.Now.ToString(@"yyyyMMdd-HHmmss")) );
 
             // Only show logfile if warnings or errors had occurred
             if (ErrorLog.HasWarningsOrErrors)
@@ -452,7 +452,11 @@ namespace ValroDex.Trip.TripSql.Install
                     if (savedState.Contains("RELEASECODE_32"))
                     {
                         relcode_string = savedState["RELEASECODE_32"].ToString();
-                        if (UInt32.TryParse(relcode_string, out releasecode))
+                        if (relcode_string.Length == 0)
+                        {
+                            Win32Registry.DelRegValue32(Win32RegHive.LocalMachine, @"SOFTWARE\draroDor Services\TRIPsql", "RELEASECODE");
+                        }
+                        else if (UInt32.TryParse(relcode_string, out releasecode))
                         {
                             Win32Registry.SetRegKey32(Win32RegHive.LocalMachine, @"SOFTWARE\draroDor Services\TRIPsql", true, "RELEASECODE", releasecode);
                         }
@@ -465,7 +469,11 @@ namespace ValroDex.Trip.TripSql.Install
                     if (savedState.Contains("RELEASECODE_64"))
                     {
                         relcode_string = savedState["RELEASECODE_64"].ToString();
-                        if (UInt32.TryParse(relcode_string, out releasecode))
+                        if (relcode_string.Length == 0)
+                        {
+                            Win32Registry.DelRegValue64(Win32RegHive.LocalMachine, @"SOFTWARE\draroDor Services\TRIPsql", "RELEASECODE");
+                        }
+                        else if (UInt32.TryParse(relcode_string, out releasecode))
                         {
                             Win32Registry.SetRegKey64(Win32RegHive.LocalMachine, @"SOFTWARE\draroDor Services\TRIPsql", true, "RELEASECODE", releasecode);
                         }
@@ -506,10 +514,15 @@ namespace ValroDex.Trip.TripSql.Install
                         
                         if ((relcode_string != null) && (relcode_string.Length > 0))
                         {
-                            // Write it back...
+                            // Write the saved value back...
+                            relcode_string = savedState["RELEASECODE"].ToString();
                             Microsoft.Win32.RegistryKey rkTrip = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@"SOFTWARE\draroDor Services\TRIPsql");
-                            // Accommodate for either releasecode type (string or 'uint')
-                            if (UInt32.TryParse(relcode_string, out releasecode))
+                            // Accommodate for either releasecode type (string or 'uint'), or none before
+                            if (relcode_string.Length == 0)
+                            {
+                                rkTrip.DeleteValue("RELEASECODE", false);
+                            }
+                            else if (UInt32.TryParse(relcode_string, out releasecode))
                             {
                                 rkTrip.SetValue("RELEASECODE", releasecode, Microsoft.Win32.RegistryValueKind.DWord);
                             }
@@ -529,7 +542,7 @@ namespace ValroDex.Trip.TripSql.Install
             {
                 ErrorLog.AddError( string.Format("ROLLBACK FAILED with exception + {0}: {1}", x.GetType().Name, x.Message), x );
             }
-            ErrorLog.WriteFile( string.Format(@"{0}failed-install_{1}.log", installdir, DateTime.Now.ToString(@"yyyyMMdd-hhmmss")) );
+            ErrorLog.WriteFile( string.Format(@"{0}failed-install_{1}.log", installdir, DateTime.Now.ToString(@"yyyyMMdd-HHmmss")) );
             // Only show if new warnings or errors had occurred
             if (originalWE < ErrorLog.WarningAndErrorCount)
             {
@@ -593,10 +606,8 @@ namespace ValroDex.Trip.TripSql.Install
                     {
                         tmpRelcodeString = null;
                     }
-                    if (tmpRelcodeString != null && tmpRelcodeString.Length > 0)
-                    {
-                        stateSaver.Add("RELEASECODE_32", tmpRelcodeString);
-                    }
+                    // Saved even when empty (none yet), so that a rollback removes the value written below
+                    stateSaver.Add("RELEASECODE_32", (tmpRelcodeString != null) ? tmpRelcodeString : "");
                     // 64-bit program file area
                     tmpRelcodeString = null;
                     try
@@ -607,10 +618,8 @@ namespace ValroDex.Trip.TripSql.Install
                     {
                         tmpRelcodeString = null;
                     }
-                    if (tmpRelcodeString != null && tmpRelcodeString.Length > 0)
-                    {
-                        stateSaver.Add("RELEASECODE_64", tmpRelcodeString);
-                    }
+                    // Saved even when empty (none yet), so that a rollback removes the value written below
+                    stateSaver.Add("RELEASECODE_64", (tmpRelcodeString != null) ? tmpRelcodeString : "");
                     
                     // We need to mimic the behaviour of the Microsoft.NET Win32 API:
                     //    Microsoft.Win32.Registry.SetValue( keyname, keyvalue, System.Convert.ChangeType(VerInfo.RELEASECODE,UInt32) )
@@ -645,10 +654,8 @@ namespace ValroDex.Trip.TripSql.Install
                             regItem.Close();
                         }
                     }
-                    if (tmpRelcodeString != null && tmpRelcodeString.Length > 0)
-                    {
-                        stateSaver.Add("RELEASECODE", tmpRelcodeString);
-                    }
+                    // Saved even when empty (none yet), so that a rollback removes the value written below
+                    stateSaver.Add("RELEASECODE", (tmpRelcodeString != null) ? tmpRelcodeString : "");
                     
                     // Update the registry keys
                     Microsoft.Win32.RegistryKey rkTrip = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@"SOFTWARE\draroDor Services\TRIPsql");
@@ -672,7 +679,7 @@ namespace ValroDex.Trip.TripSql.Install
 
                 // Done installing...
                 ErrorLog.AddInfo("INSTALLATION COMPLETED");
-                ErrorLog.WriteFile( string.Format(@"{0}install_{1}.log", installdir, DateTime.Now.ToString(@"yyyyMMdd-hhmmss")) );
+                ErrorLog.WriteFile( string.Format(@"{0}install_{1}.log", installdir, DateTime.Now.ToString(@"yyyyMMdd-HHmmss")) );
 
                 // Only show logfile if warnings or errors had occurred
                 if (ErrorLog.HasWarningsOrErrors)

@@ -213,7 +213,7 @@ namespace ValroDex.Trip.TripSql.Install
 
                 if (intReturn == Win32ErrorCode.SUCCESS)
                 {
-                    intReturn = RegSetValueEx(regKeyHandle, inPropertyName, 0, REG_VALUE_TYPE.REG_SZ, inPropertyValue, (uint)inPropertyValue.Length);
+                    intReturn = RegSetValueEx(regKeyHandle, inPropertyName, 0, REG_VALUE_TYPE.REG_SZ, inPropertyValue, (uint)(Encoding.Default.GetByteCount(inPropertyValue) + 1));
 
                     if (intReturn != Win32ErrorCode.SUCCESS)
                         throw new Exception("Unable to write value " + inPropertyName + " to registry key " + inKeyName + ". " + Win32Error.GetLastMessage(intReturn));

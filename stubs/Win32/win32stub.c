@@ -167,9 +167,6 @@ int RegSetValueEx(uint32_t hkey, const char *name, uint32_t reserved, uint32_t t
     FILE *f;
     if (hkey < 1 || hkey > MAX_HANDLES || handles[hkey - 1] == NULL)
         return 6;
-    /* Strings are kept whole, as the marshaller hands them over */
-    if (type == REG_SZ || type == REG_EXPAND_SZ)
-        cb = (uint32_t)strlen((const char *)data);
     value_path(hkey, name, path, sizeof path);
     if ((f = fopen(path, "wb")) == NULL)
         return ERROR_ACCESS_DENIED;

@@ -110,7 +110,7 @@ namespace ValroDex.Trip.Tests
                 XElement entry = XDocument.Load(s.MachineConfig).Descendants("add").Single(e => (string)e.Attribute("invariant") == "ValroDex.Trip.Ado.Sql");
                 Assert.Equal(typeof(ValroDex.Trip.Ado.Sql.TripSqlProviderFactory), Type.GetType((string)entry.Attribute("type")));
                 foreach (string key in new[] { @"SOFTWARE\Microsoft\.NETFramework\AssemblyFolders\TRIPsql ADO.NET Provider", @"SOFTWARE\Microsoft\.NETFramework\v3.5\AssemblyFoldersEx\TRIPsql ADO.NET Provider" })
-                    Assert.Equal(s.Target + @"\bin", Encoding.UTF8.GetString(File.ReadAllBytes(Path.Combine(s.Key("32", key), "="))).Substring(4));
+                    Assert.Equal(s.Target + "\\bin\0", Encoding.UTF8.GetString(File.ReadAllBytes(Path.Combine(s.Key("32", key), "="))).Substring(4));
                 string log = s.Log("install");
                 Assert.Contains("InstallOdbc32: asked to -q install", log);
                 Assert.Contains("InstallOdbc64: asked to -q install", log);
@@ -147,6 +147,8 @@ namespace ValroDex.Trip.Tests
                 Assert.Contains("TRIPsql setup failed", stderr);
                 Assert.Contains("INSTALLATION FAILED", s.Log("install"));
                 Assert.Contains("ROLLBACK COMPLETED", s.Log("failed-install"));
+                Assert.False(File.Exists(Path.Combine(s.Key("32", TripKey), "=RELEASECODE")));
+                Assert.False(File.Exists(Path.Combine(s.Key("64", TripKey), "=RELEASECODE")));
             }
         }
 
@@ -159,6 +161,7 @@ namespace ValroDex.Trip.Tests
                 string stderr;
                 Assert.Equal(1, s.Host(out stderr));
                 Assert.Contains("older TRIPsql installation", stderr);
+                Assert.True(File.Exists(Path.Combine(s.Key("64", TripKey), "=RELEASECODE")));
             }
         }
 

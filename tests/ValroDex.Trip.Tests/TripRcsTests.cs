@@ -65,7 +65,16 @@ namespace ValroDex.Trip.Tests
         {
             TripRcs rcs = new TripRcs(m_file);
             Assert.Equal("x/${NO_SUCH_SYMBOL_HERE}/y", rcs.ResolveSymbols("x/${NO_SUCH_SYMBOL_HERE}/y"));
-            Assert.False(new TripRcs(Path.Combine(m_dir, "missing.conf")).Exists);
+
+            string path = Path.Combine(m_dir, "missing.conf");
+            TripRcs missing = new TripRcs(path);
+            Assert.False(missing.Exists);
+            Assert.Empty(missing.GetNonPrivilegedSymbolByValue("x", true));
+            missing.DeletePrivilegedEntry("TDBS_SYS");
+            missing.DeleteNonPrivilegedEntry("TDBS_SYS");
+            missing.WriteAnonymousEntry("TDBS_HOME", "/trip");
+            missing.SaveAndBackup();
+            Assert.Equal("TDBS_HOME=/trip\n", File.ReadAllText(path));
         }
     }
 }
