@@ -82,7 +82,7 @@ namespace ValroDex.Trip.Tests
             using (TripSqlConnection other = m_server.Open())
             {
                 DataTable saved = new DataTable();
-                new TripSqlDataAdapter("SELECT id, n, s, d FROM f_adapter ORDER BY id", other).Fill(saved);
+                new TripSqlDataAdapter("SELECT id, n, s, d FROM f_adapter ORDER BY id", other) { MissingSchemaAction = MissingSchemaAction.AddWithKey }.Fill(saved);
                 Assert.Equal(new[] { "1 1.5 uno 2026-05-06", "3 3.5 three ", "4 4.5 four 2026-07-08" },
                     saved.Rows.Cast<DataRow>().Select(r => r[0] + " " + r[1] + " " + r[2] + " " + (r[3] is DateTime ? ((DateTime)r[3]).ToString("yyyy-MM-dd") : "")));
             }

@@ -454,7 +454,7 @@ class ResultParser
               break;
 
             case EParseState.FSM_IN_RS_METADATA:
-              if ((m_behavior & (CommandBehavior.SchemaOnly | CommandBehavior.KeyInfo)) != 0)
+              if ((m_behavior & CommandBehavior.SchemaOnly) != 0)
                 {
                 done = true;
                 m_resultSet.RowCount = 0;
