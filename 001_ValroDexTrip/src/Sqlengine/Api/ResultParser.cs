@@ -176,7 +176,7 @@ class ResultParser
 
     string strStmtType = "";
     string strColEncoding = null;
-    string strCellEncoding = null;
+    string strFetchKey = null;
 
     int nRowCount = 0;
     int nColumnCount = 0;
@@ -353,7 +353,7 @@ class ResultParser
               int.TryParse(strAttrValue, out dataSize);
 
             // Get the fetchkey (having this attribute means that the data is stored on the server)
-            strCellEncoding = sr.GetAttribute("fetchKey");
+            strFetchKey = sr.GetAttribute("fetchKey");
             strColEncoding = sr.GetAttribute("encoding");
 
             numOfValues = 0;
@@ -368,10 +368,10 @@ class ResultParser
 
             else if (sr.IsEmptyElement)
               {
-              if (strCellEncoding != null)
+              if (strFetchKey != null)
                 {
                 // Create a new object of the same type as the column.
-                FetchKey fk = new FetchKey(strCellEncoding, m_resultSet.GetColumnInfo(nCol - 1).tripSqlType, strColEncoding);
+                FetchKey fk = new FetchKey(strFetchKey, m_resultSet.GetColumnInfo(nCol - 1).tripSqlType, strColEncoding);
                 m_resultSet.FillCell(nRow - 1, nCol - 1, fk, dataSize);
                 }
               else

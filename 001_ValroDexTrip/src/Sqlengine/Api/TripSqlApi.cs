@@ -53,11 +53,11 @@ namespace ValroDex.Trip.Sqlengine.Api
 
   public TripSqlResult getObject(string strFetchKey)
     {
-    const char receiptdeltocr = '\x00';
+    const char terminator = '\x00';
 
     FilterData r = new FilterData();
 
-    r.filter_arguments = "FETCHKEY=" + strFetchKey + "\n" + receiptdeltocr;
+    r.filter_arguments = "FETCHKEY=" + strFetchKey + "\n" + terminator;
     r.arg_length = r.filter_arguments.Length;
     r.filter_name = "sqlgetobject";
     r.tdb_options = 36;
@@ -70,11 +70,11 @@ namespace ValroDex.Trip.Sqlengine.Api
 
     public TripSqlResult GetTableDescription(string strTable)
     {
-    const char receiptdeltocr = '\x00';
+    const char terminator = '\x00';
 
     FilterData r = new FilterData();
 
-    r.filter_arguments = "TABLENAME=" + strTable + "\n" + receiptdeltocr;
+    r.filter_arguments = "TABLENAME=" + strTable + "\n" + terminator;
     r.arg_length = r.filter_arguments.Length;
     r.filter_name = "sqlgettabledesc";
 
