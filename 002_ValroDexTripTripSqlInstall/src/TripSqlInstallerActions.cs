@@ -100,7 +100,7 @@ namespace ValroDex.Trip.TripSql.Install
         [DllImport("user32.dll", EntryPoint="SendMessageTimeout", SetLastError=true, CharSet=CharSet.Auto)]
         internal static extern uint SendMessageTimeoutText(
             uint hWnd, Int32 Msg, int countOfChars, string text,
-            SendMessageTimeoutFlags flags, uint uTImeoutj,
+            SendMessageTimeoutFlags flags, uint uTimeout,
             out IntPtr result);
 	    //
 	    public static void EnvironmentChanged()
