@@ -54,10 +54,10 @@ namespace ValroDex.Trip.Net
 				if (m_strDelimitPair.ToUpper().Equals(value.ToUpper()) || value.Length != 2)
 					return ;
 
-				char c1 = value[0] ;
-				char c2 = value[1] ;
-				char c4 = m_strDelimitPair[0] ; 
-				char c5 = m_strDelimitPair[1] ;
+				char newFirst = value[0] ;
+				char newSecond = value[1] ;
+				char oldFirst = m_strDelimitPair[0] ; 
+				char oldSecond = m_strDelimitPair[1] ;
 
 				StringBuilder sb ;
 				int count = 0 ;
@@ -72,15 +72,15 @@ namespace ValroDex.Trip.Net
 					count = 0 ;
 					for (int n = 0 ; n < m_tripdfs[i].format.Length ; n++)
 					{
-						char c = (char)m_tripdfs[i].format[n] ;
-						if (count == 0 && c == c4)
+						char c = m_tripdfs[i].format[n] ;
+						if (count == 0 && c == oldFirst)
 						{
-							sb.Append(c1) ;
+							sb.Append(newFirst) ;
 							count++ ;
 						}
-						else if (count > 0 && c == c5)
+						else if (count > 0 && c == oldSecond)
 						{
-							sb.Append(c2) ;
+							sb.Append(newSecond) ;
 							count++ ;
 						}
 						else
@@ -200,7 +200,7 @@ namespace ValroDex.Trip.Net
 		{
 			int i ;
 			bool bFound ;
-			char cCurrent = Convert.ToChar("X"); 
+			char cCurrent = 'X'; 
 			string str = "", tripDateFormat = "";
 			dateFormNum = 0;
 

@@ -33,9 +33,8 @@ namespace ValroDex.Trip.Net
 
 			m_enc = api.GetEncoding();
 
-			long option = 'T' ;
 			// type
-			m_bytes[m_pos++] = (byte)option ;
+			m_bytes[m_pos++] = (byte)'T' ;
 
 			// command
 			m_bytes[m_pos++] = (byte)cmd ;
@@ -261,7 +260,7 @@ namespace ValroDex.Trip.Net
 		public void Encode(char c)
 		{
 			AscertainLength(m_pos + 1);
-			m_bytes[m_pos++] = (byte)c;;
+			m_bytes[m_pos++] = (byte)c;
 		}
 
 		/// <summary>
@@ -295,7 +294,7 @@ namespace ValroDex.Trip.Net
 			EnableLogging(true);
 
 			for (i = 0; i < b.Length; i++)
-				m_bytes[m_pos++] = (byte) b[i];
+				m_bytes[m_pos++] = b[i];
 		}
 
 		/// <summary>
@@ -313,7 +312,7 @@ namespace ValroDex.Trip.Net
 			EnableLogging(true) ;
 
 			for (i = 0; i < l; i++)
-				m_bytes[m_pos++] = (byte)b[i];
+				m_bytes[m_pos++] = b[i];
 
 		}
 
@@ -338,7 +337,7 @@ namespace ValroDex.Trip.Net
 			EnableLogging(true) ;
 
 			for (i = 0; i < l; i++)
-				m_bytes[m_pos++] = (byte)b[i];
+				m_bytes[m_pos++] = b[i];
 		}
 
 		/// <summary>
@@ -364,7 +363,7 @@ namespace ValroDex.Trip.Net
 				m_pos += (j);
 			}
 			else
-				str = new StringBuilder().ToString();
+				str = "";
 
 			return str;
 		}
@@ -382,7 +381,7 @@ namespace ValroDex.Trip.Net
 			EnableLogging(true) ;
 
 			for (i = 0; i < l; i++)
-				m_bytes[m_pos++] = (byte)data[i];
+				m_bytes[m_pos++] = data[i];
 		}
     
 		/// <summary>
@@ -397,7 +396,7 @@ namespace ValroDex.Trip.Net
 			EnableLogging(true);
 
 			for (i = 0; i < length; i++)
-				m_bytes[m_pos++] = (byte)data[offset + i];
+				m_bytes[m_pos++] = data[offset + i];
 		}
     
 		/// <summary>
@@ -431,7 +430,7 @@ namespace ValroDex.Trip.Net
 			Encode(l);
 			EnableLogging(true);
 			for(i = 0; i < l; i++)
-				m_bytes[m_pos++] = (byte) data[i];
+				m_bytes[m_pos++] = data[i];
 		}
     
 		/// <summary>
@@ -446,7 +445,7 @@ namespace ValroDex.Trip.Net
 			Encode(length);
 			EnableLogging(true);
 			for(i = 0; i < length; i++)
-				m_bytes[m_pos++] = (byte) data[offset + i];
+				m_bytes[m_pos++] = data[offset + i];
 		}
     
 		/// <summary>

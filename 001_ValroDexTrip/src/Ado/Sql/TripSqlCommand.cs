@@ -152,7 +152,7 @@ namespace ValroDex.Trip.Ado.Sql
 						{
 								if (value == null || value is TripSqlConnection)
 								{   // allow null, otherwise must be proper class
-										m_connection = (TripSqlConnection) value;
+										m_connection = value;
 								}
 								else if (null != value)
 								{   // in other cases raise exception
