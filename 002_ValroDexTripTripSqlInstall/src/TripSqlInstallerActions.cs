@@ -69,7 +69,6 @@ namespace ValroDex.Trip.TripSql.Install
             //
             if (length == 0)
             {
-                int win32Error = Marshal.GetLastWin32Error();
                 return null;
             }
             else
