@@ -98,7 +98,7 @@ namespace ValroDex.Trip.TripSql.Install
         //
         [DllImport("user32.dll", EntryPoint="SendMessageTimeout", SetLastError=true, CharSet=CharSet.Auto)]
         internal static extern uint SendMessageTimeoutText(
-            uint hWnd, Int32 Msg, int countOfChars, string text,
+            uint hWnd, Int32 Msg, int wParam, string text,
             SendMessageTimeoutFlags flags, uint uTimeout,
             out IntPtr result);
 	    //
